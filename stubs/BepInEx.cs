@@ -16,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public class PluginInfo
@@ -81,9 +79,9 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         internal ConfigFile File;
-        public ConfigDefinition Definition { get; internal set; }
-        public string Description { get; internal set; }
-        public abstract string SerializedValue { get; }
+        internal ConfigDefinition Definition;
+        internal string Description;
+        internal abstract string SerializedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -106,7 +104,7 @@ namespace BepInEx.Configuration
 
         internal void Load(T loaded) => value = loaded;
 
-        public override string SerializedValue => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        internal override string SerializedValue => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
     /// <summary>A settings file: "[Section]" headers, "Key = Value" lines and "#" comments. Settings in the file that nothing has bound stay in OrphanedEntries and are written back on each save.</summary>
@@ -116,21 +114,21 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
+            path = configPath;
             if(File.Exists(configPath))
-                Reload();
+                Read();
             else if(saveOnInit)
                 Save();
         }
 
-        public string ConfigFilePath { get; }
+        readonly string path;
 
         Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public void Reload()
+        void Read()
         {
             string section = "";
-            foreach(var raw in File.ReadAllLines(ConfigFilePath)) {
+            foreach(var raw in File.ReadAllLines(path)) {
                 string line = raw.Trim();
                 if(line.StartsWith("#"))
                     continue;
@@ -175,8 +173,8 @@ namespace BepInEx.Configuration
                     lines.Add("");
                 }
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllLines(ConfigFilePath, lines);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllLines(path, lines);
         }
     }
 }

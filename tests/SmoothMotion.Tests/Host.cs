@@ -13,6 +13,7 @@ namespace SmoothMotion.Tests
     {
         public readonly string ConfigPath;
         public readonly string Log;
+        public readonly string FileAtLoad;
         public readonly int QueueAtLoad;
 
         public Host()
@@ -31,6 +32,7 @@ namespace SmoothMotion.Tests
                 Console.SetOut(console);
             }
             Log = output.ToString();
+            FileAtLoad = File.ReadAllText(ConfigPath);
             QueueAtLoad = QualitySettings.maxQueuedFrames;
         }
     }

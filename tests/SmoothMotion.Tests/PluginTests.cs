@@ -22,11 +22,9 @@ namespace SmoothMotion.Tests
         [Fact]
         public void LoadHonoursTheFileDropsOldSettingsAndPatches()
         {
-            Plugin.Enabled.Value = false;
-            string file = File.ReadAllText(host.ConfigPath);
-            Assert.Contains("Enabled = false", file);
-            Assert.DoesNotContain("Queue", file);
-            Assert.DoesNotContain("[Frames]", file);
+            Assert.Contains("Enabled = false", host.FileAtLoad);
+            Assert.DoesNotContain("Queue", host.FileAtLoad);
+            Assert.DoesNotContain("[Frames]", host.FileAtLoad);
             Assert.Equal(2, host.QueueAtLoad);
             Assert.Contains("Smooth Motion 1.1.1 loaded (frame queue 2, game's 2).", host.Log);
             Assert.Contains("Pickup hover ray from the physics pose (1 reads).", host.Log);
