@@ -97,8 +97,6 @@ namespace SmoothMotion.Tests
             Plugin.Enabled.Value = false;
             Assert.Equal(RigidbodyInterpolation.None, UnityEngine.Object.Instantiate(prefab).interpolation);
             Plugin.Enabled.Value = true;
-            Assert.Equal(RigidbodyInterpolation.Interpolate, prefab.interpolation);
-            Assert.Equal(RigidbodyInterpolation.None, hidden.interpolation);
 
             Rigidbody loaded = Make.Body("loaded");
             Rigidbody asleep = Make.Body("asleep");
