@@ -31,20 +31,20 @@ static class BalancePatch
         // With missing limbs the game's own method runs instead.
         if(ll == null || rl == null)
             return true;
-        Vector3 vector = ll.rotation * Vector3.up;
-        Vector3 vector2 = rl.rotation * Vector3.up;
+        Vector3 leftUp = ll.rotation * Vector3.up;
+        Vector3 rightUp = rl.rotation * Vector3.up;
         // The knee chosen is on the leg whose up vector is closer to world up.
-        Rigidbody rigidbody = Vector3.Angle(vector, Vector3.up) < Vector3.Angle(vector2, Vector3.up) ? leftKnee(__instance) : rightKnee(__instance);
-        if(rigidbody == null)
+        Rigidbody knee = Vector3.Angle(leftUp, Vector3.up) < Vector3.Angle(rightUp, Vector3.up) ? leftKnee(__instance) : rightKnee(__instance);
+        if(knee == null)
             return true;
-        Vector3 a = vector + vector2;
+        Vector3 lean = leftUp + rightUp;
         // Flattening to the horizontal plane means only the sideways lean is pushed.
-        a.y = 0f;
-        float num = (info(__instance).paceState == Limb.PaceState.Flinging ? 1.5f : 1f);
+        lean.y = 0f;
+        float fling = info(__instance).paceState == Limb.PaceState.Flinging ? 1.5f : 1f;
         // Real frame time is used because the update runs per frame; at 60 fps, with a
         // balanceForce of 1 and no flinging, this gives 10000/60, about 167 per frame times the
         // lean.
-        rigidbody.AddForce(a * 10000f * __instance.balanceForce * num * UnityEngine.Time.deltaTime, ForceMode.Acceleration);
+        knee.AddForce(lean * 10000f * __instance.balanceForce * fling * Time.deltaTime, ForceMode.Acceleration);
         return false;
     }
 }
