@@ -61,17 +61,17 @@ static class RotationPatch
     {
         if(!Plugin.Enabled.Value)
             return true;
-        Rigidbody rigidbody = hip(__instance);
-        if(rigidbody == null)
+        Rigidbody body = hip(__instance);
+        if(body == null)
             return true;
         // The target sits 10 units ahead along world Z, on whichever side the hip is looking at.
-        Vector3 position = rigidbody.position + (__instance.lookingRight ? Vector3.forward : Vector3.back) * 10f;
-        Vector3 a = Quaternion.Inverse(rigidbody.rotation) * (position - rigidbody.position);
-        float lossy = rigidbody.transform.lossyScale.x;
+        Vector3 target = body.position + (__instance.lookingRight ? Vector3.forward : Vector3.back) * 10f;
+        Vector3 local = Quaternion.Inverse(body.rotation) * (target - body.position);
+        float lossy = body.transform.lossyScale.x;
         // Dividing by the x scale removes the effect of scaling, and a zero scale is treated as 1
         // to avoid dividing by zero.
-        float num = a.x / (lossy != 0f ? lossy : 1f);
-        rigidbody.AddTorque(Vector3.up * UnityEngine.Time.deltaTime * __instance.rotationForce * (0f - num), ForceMode.Acceleration);
+        float side = local.x / (lossy != 0f ? lossy : 1f);
+        body.AddTorque(Vector3.up * Time.deltaTime * __instance.rotationForce * -side, ForceMode.Acceleration);
         return false;
     }
 }
