@@ -117,11 +117,11 @@ namespace SFQoL
             return config.Bind(section, "Enabled", true, description);
         }
 
-        static System.Collections.Generic.Dictionary<ConfigDefinition, string> Orphans(ConfigFile config)
+        static Dictionary<ConfigDefinition, string> Orphans(ConfigFile config)
         {
             // OrphanedEntries is not public on ConfigFile, so it is read through Harmony's
             // Traverse; the result may be null if the property isn't found.
-            return Traverse.Create(config).Property("OrphanedEntries").GetValue<System.Collections.Generic.Dictionary<ConfigDefinition, string>>();
+            return Traverse.Create(config).Property("OrphanedEntries").GetValue<Dictionary<ConfigDefinition, string>>();
         }
 
         /// <summary>A setting's text in the file last read from disk that nothing has bound yet, or null.</summary>
@@ -171,8 +171,8 @@ namespace SFQoL
             // Save only happens when something was actually removed.
             if(drop.Count == 0)
                 return;
-            foreach(var c2 in drop)
-                orphans.Remove(c2);
+            foreach(var c in drop)
+                orphans.Remove(c);
             config.Save();
         }
     }
